@@ -159,6 +159,16 @@ namespace HelloWorld
                     throw new DirectoryNotFoundException(dir + " cannot be found! Please retry your request");
                 }
 
+                string[] files0 = Directory.GetFiles(dir);
+
+                foreach (string _path0 in files0)
+                {
+                    if (File.Exists(_path0))
+                    {
+                        File.Delete(_path0);
+                    }
+                }
+
                 //"Directory.GetDirectories(dir)" GETS THE LIST PATHS OF NEXT CHILD DIRECTORIES IN A DIRECTORY
                 string[] dirs = Directory.GetDirectories(dir);
                 //ITERATE FOREACH
@@ -166,15 +176,6 @@ namespace HelloWorld
                 {
                     //"Directory.GetFiles(dirs[i])" GETS THE LIST PATHS OF FILES IN A DIRECTORY
                     string[] files = Directory.GetFiles(dirs[i]);
-                    string[] files0 = Directory.GetFiles(dir);
-
-                    foreach (string _path0 in files0)
-                    {
-                        if (File.Exists(_path0))
-                        {
-                            File.Delete(_path0);
-                        }
-                    }
 
                     //CHECK IF RECURSIVE OPTION IS TRUE
                     if (recursive)
@@ -186,11 +187,8 @@ namespace HelloWorld
                                 File.Delete(_path);
                             }
                         }
-                        foreach (string _path in dirs)
-                        {
-                            //CALL SAME METHOD AGAIN TILL HIGHER RECURSIVE LEVEL
-                            RecursiveDelete(_path, recursive);
-                        }
+                        //CALL SAME METHOD AGAIN TILL HIGHER RECURSIVE LEVEL
+                        RecursiveDelete(dirs[i], recursive);
                     }
                 }
                 Success = true; //RESULT TRUE OR FALSE
