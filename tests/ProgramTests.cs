@@ -12,13 +12,14 @@ namespace Tests
         const string PathValues = "LocalMachine/system/currentcontrolset/control/session manager/environment/values.xml";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        readonly string app, entry, seed, settings, expressSettings;
+        readonly string app, assembly, entry, seed, settings, expressSettings;
         const string Settings = "<PropertyValue name=\"IncludeDirectories\">Win32|$(VCInstallDir)include;</PropertyValue>\n"
             + "<Category><PropertyValue name=\"LibraryDirectories\">Win32|$(VCInstallDir)lib;</PropertyValue>\n";
 
         public ProgramTests()
         {
             app = Dir("app");
+            assembly = "\"" + app + "/HelloWorld.exe\"";
             entry = app + @"\lib\root\bin";
             File.Copy(Path.Combine(Bin, "HelloWorld.exe"), Path.Combine(app, "HelloWorld.exe"));
             File.WriteAllText(Path.Combine(app, "lib.exe"), "");
@@ -95,7 +96,7 @@ namespace Tests
         [Fact]
         public void InstallAddsPathEntryAndIdeFolders()
         {
-            Assert.Equal(0, InstallUtil("\"" + app + "/HelloWorld.exe\""));
+            Assert.Equal(0, InstallUtil(assembly));
 
             Assert.Equal(seed + ";" + entry, MachinePath);
             Assert.False(File.Exists(Path.Combine(app, "lib.exe")));
@@ -110,10 +111,10 @@ namespace Tests
         [Fact]
         public void UninstallRemovesOnlyOwnEntries()
         {
-            Assert.Equal(0, InstallUtil("\"" + app + "/HelloWorld.exe\""));
+            Assert.Equal(0, InstallUtil(assembly));
             MachinePath += @";C:\later";
 
-            Assert.Equal(0, InstallUtil("/u \"" + app + "/HelloWorld.exe\""));
+            Assert.Equal(0, InstallUtil("/u " + assembly));
 
             Assert.Equal(seed + @";C:\later", MachinePath);
             Assert.Equal(Settings, File.ReadAllText(settings));
@@ -123,18 +124,19 @@ namespace Tests
         [Fact]
         public void EntryAlreadyOnPathIsLeftAlone()
         {
-            MachinePath = entry.ToUpperInvariant() + ";" + seed;
+            string path = entry.ToUpperInvariant() + ";" + seed;
+            MachinePath = path;
 
-            Assert.Equal(0, InstallUtil("\"" + app + "/HelloWorld.exe\""));
-            Assert.Equal(entry.ToUpperInvariant() + ";" + seed, MachinePath);
-            Assert.Equal(0, InstallUtil("/u \"" + app + "/HelloWorld.exe\""));
-            Assert.Equal(entry.ToUpperInvariant() + ";" + seed, MachinePath);
+            Assert.Equal(0, InstallUtil(assembly));
+            Assert.Equal(path, MachinePath);
+            Assert.Equal(0, InstallUtil("/u " + assembly));
+            Assert.Equal(path, MachinePath);
         }
 
         [Fact]
         public void FailedInstallRollsBackPath()
         {
-            Assert.NotEqual(0, InstallUtil("\"" + app + "/HelloWorld.exe\" \"" + temp + "/missing.exe\""));
+            Assert.NotEqual(0, InstallUtil(assembly + " \"" + temp + "/missing.exe\""));
             Assert.Equal(seed, MachinePath);
         }
 
