@@ -12,7 +12,7 @@ namespace Tests
         const string PathValues = "LocalMachine/system/currentcontrolset/control/session manager/environment/values.xml";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        readonly string app, assembly, entry, seed, settings, expressSettings;
+        readonly string app, assembly, entry, registry, seed, settings, expressSettings;
         const string Settings = "<PropertyValue name=\"IncludeDirectories\">Win32|$(VCInstallDir)include;</PropertyValue>\n"
             + "<Category><PropertyValue name=\"LibraryDirectories\">Win32|$(VCInstallDir)lib;</PropertyValue>\n";
 
@@ -24,7 +24,8 @@ namespace Tests
             File.Copy(Path.Combine(Bin, "HelloWorld.exe"), Path.Combine(app, "HelloWorld.exe"));
             File.WriteAllText(Path.Combine(app, "lib.exe"), "");
             Dir(Path.GetDirectoryName("reg/" + PathValues));
-            File.Copy(Path.Combine(Bin, "registry", PathValues), Path.Combine(temp, "reg", PathValues));
+            registry = Path.Combine(temp, "reg", PathValues);
+            File.Copy(Path.Combine(Bin, "registry", PathValues), registry);
             seed = MachinePath;
             settings = Path.Combine(Dir("home/Visual Studio 2008/Settings"), "CurrentSettings.vssettings");
             expressSettings = Path.Combine(Dir("home/Visual Studio 2008/Settings/C++ Express"), "CurrentSettings.vssettings");
@@ -44,12 +45,12 @@ namespace Tests
 
         string MachinePath
         {
-            get { return XElement.Load(Path.Combine(temp, "reg", PathValues)).Element("value").Value; }
+            get { return XElement.Load(registry).Element("value").Value; }
             set
             {
-                XElement values = XElement.Load(Path.Combine(temp, "reg", PathValues));
+                XElement values = XElement.Load(registry);
                 values.Element("value").Value = value;
-                values.Save(Path.Combine(temp, "reg", PathValues));
+                values.Save(registry);
             }
         }
 
