@@ -87,11 +87,17 @@ namespace Tests
         }
 
         [Fact]
-        public void SetpathAddsItsOwnFolder()
+        public void SetpathAddsItsOwnFolderOnce()
         {
+            string userPath = Path.Combine(Dir("home/.mono/registry/CurrentUser/environment"), "values.xml");
+            File.WriteAllText(userPath, "<values><value name=\"Path\" type=\"expand\">%SystemRoot%\\x</value></values>");
             string output;
             Assert.Equal(0, Run("setpath.exe", "", out output));
-            Assert.StartsWith("Added to PATH: " + Bin, output);
+            Assert.Equal("Added to PATH: " + Bin + "/", output.Trim());
+            Assert.Equal("<value name=\"Path\" type=\"expand\">%SystemRoot%\\x;" + Bin + "/</value>", XElement.Load(userPath).Element("value").ToString());
+
+            Run("setpath.exe", "", out output);
+            Assert.StartsWith("Already in PATH: ", output);
         }
 
         [Fact]
