@@ -149,59 +149,56 @@ namespace HelloWorld
         /// </summary>
         public bool RecursiveDelete(string dir, bool recursive)
         {
-            bool Success = false;//RESULT
+            bool success = false;
             try
             {
                 if (!Directory.Exists(dir))
                 {
-                    //GET OUT DIFFERENT
-                    Success = false;
                     throw new DirectoryNotFoundException(dir + " cannot be found! Please retry your request");
                 }
 
-                string[] files0 = Directory.GetFiles(dir);
+                string[] dirFiles = Directory.GetFiles(dir);
 
-                foreach (string _path0 in files0)
+                foreach (string file in dirFiles)
                 {
-                    if (File.Exists(_path0))
+                    if (File.Exists(file))
                     {
-                        File.Delete(_path0);
+                        File.Delete(file);
                     }
                 }
 
                 //"Directory.GetDirectories(dir)" GETS THE LIST PATHS OF NEXT CHILD DIRECTORIES IN A DIRECTORY
                 string[] dirs = Directory.GetDirectories(dir);
-                //ITERATE FOREACH
                 for (int i = 0; i < dirs.Length; i++)
                 {
                     //"Directory.GetFiles(dirs[i])" GETS THE LIST PATHS OF FILES IN A DIRECTORY
-                    string[] files = Directory.GetFiles(dirs[i]);
+                    string[] subdirFiles = Directory.GetFiles(dirs[i]);
 
                     //CHECK IF RECURSIVE OPTION IS TRUE
                     if (recursive)
                     {
-                        foreach (string _path in files)
+                        foreach (string file in subdirFiles)
                         {
-                            if (File.Exists(_path))
+                            if (File.Exists(file))
                             {
-                                File.Delete(_path);
+                                File.Delete(file);
                             }
                         }
                         //CALL SAME METHOD AGAIN TILL HIGHER RECURSIVE LEVEL
                         RecursiveDelete(dirs[i], recursive);
                     }
                 }
-                Success = true; //RESULT TRUE OR FALSE
+                success = true;
                 if (Directory.Exists(dir))
                 {
                     Directory.Delete(dir);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                Success = false;
+                success = false;
             }
-            return Success;
+            return success;
         }
 
         private static string MyPath()
