@@ -205,9 +205,7 @@ namespace HelloWorld
         {
             // Paths are built from the folder holding this installer assembly, which is the
             // install folder.
-            string codeBase = Assembly.GetExecutingAssembly().Location;
-            string path = Path.GetDirectoryName(codeBase);
-            return path;
+            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>
